@@ -866,7 +866,7 @@ namespace Torritix.Genoa.Agent.Plugin.Analytics
         /// </summary>
         private GenoaAggregatedPayload GenerateQueuePayload(List<GenoaRecord> rawDataList, int memoryThresholdInBytes)
         {
-            const string methodName = nameof(ConfigureAndStartGenoaQueue);
+            const string methodName = nameof(GenerateQueuePayload);
             GenoaAggregatedPayload aggregatedPayload = new GenoaAggregatedPayload();
             // Create a snapshot of the current alerts, reverse chronological order.
             List<GenoaRecord> currentAlerts = new List<GenoaRecord>(rawDataList);
