@@ -44,11 +44,14 @@ namespace Torritix.Genoa.Agent.Plugin.Common.Utilities.Wrapper
 		public void DeleteValue(string path, string name, bool throwOnMissingValue)
 		{
 			string file = ValueFile(_hive, path, name);
-			if (!File.Exists(file) && throwOnMissingValue)
+			if (File.Exists(file))
+			{
+				File.Delete(file);
+			}
+			else if (throwOnMissingValue)
 			{
 				throw new FileNotFoundException($"No registry value {name} under {path}.", file);
 			}
-			File.Delete(file);
 		}
 	}
 }
