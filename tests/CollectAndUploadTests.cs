@@ -39,6 +39,9 @@ namespace Analytics.Tests
 			Apply(Policy(1, body => body["IncludeOtherXml"] = false));
 
 			Assert.True(WaitFor(() => Received("GOOD").Length == 1));
+			WriteAlert("late.xml", serviceTag: "UNWATCHED");
+			Thread.Sleep(2500);
+			Assert.Empty(Received("UNWATCHED"));
 			Assert.Empty(Received("OTHERGUID"));
 			Assert.Empty(Received("UNKNOWN"));
 			Assert.Empty(Received("SUMMARY"));

@@ -142,9 +142,15 @@ namespace Analytics.Tests
 			return WriteArchiveFile(name, $"<GandalfAlerts><ServiceTag>{serviceTag}</ServiceTag><AgentId>AGENT-7</AgentId><ActiveNicMacHash>MAC-7</ActiveNicMacHash><Alert><Guid>{guid}</Guid><Time>2026-12-01T10:00:00</Time></Alert></GandalfAlerts>");
 		}
 
+		/// <summary>
+		/// Writes the file beside the archive folder and moves it in whole, so the watcher never
+		/// sees it half written.
+		/// </summary>
 		protected static string WriteArchiveFile(string name, string content)
 		{
-			File.WriteAllText(Path.Combine(Archive, name), content);
+			string written = Archive + "." + name;
+			File.WriteAllText(written, content);
+			File.Move(written, Path.Combine(Archive, name));
 			Thread.Sleep(20);
 			return name;
 		}
