@@ -41,7 +41,7 @@ namespace Torritix.Genoa.Agent.Plugin.Common.Utilities
 		/// <summary>
 		/// The plugin.data file of this plug-in.
 		/// </summary>
-		public string PluginDataFile => Path.Combine(StandInStorage.Root, PluginCacheIdentifier, "plugin.data");
+		private string PluginDataFile => Path.Combine(StandInStorage.Root, PluginCacheIdentifier, "plugin.data");
 
 		protected BasePluginDataUtility(IAgent agent, ILog log)
 		{
