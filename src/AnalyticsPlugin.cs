@@ -106,10 +106,10 @@ namespace Torritix.Genoa.Agent.Plugin.Analytics
                 FileVersionInfo fileVersionInfo = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
                 _pluginFileVersion = fileVersionInfo.FileVersion;
             }
-            catch (Exception Exp)
+            catch (Exception exp)
             {
-                _log?.Error($"{nameof(AnalyticsPlugin)}: Exception: {Exp.Message}");
-                _log?.Trace($"{nameof(AnalyticsPlugin)}: Stack Trace: {Exp.StackTrace}");
+                _log?.Error($"{nameof(AnalyticsPlugin)}: Exception: {exp.Message}");
+                _log?.Trace($"{nameof(AnalyticsPlugin)}: Stack Trace: {exp.StackTrace}");
                 // The exception is rethrown, so a plugin whose file version cannot be read is not
                 // constructed.
                 throw;
@@ -171,10 +171,10 @@ namespace Torritix.Genoa.Agent.Plugin.Analytics
                         this._summariesQueue.SaveDataToDisk();
                         _analyticsDataUtility.SecureSavePluginCache();
                     }
-                    catch (Exception be)
+                    catch (Exception exp)
                     {
-                        _log?.Error($"{methodName}: Failed saving plugin cache during suspension. Exception: " + be.Message);
-                        _log?.Trace($"{methodName}: Stack Trace: " + be.StackTrace);
+                        _log?.Error($"{methodName}: Failed saving plugin cache during suspension. Exception: " + exp.Message);
+                        _log?.Trace($"{methodName}: Stack Trace: " + exp.StackTrace);
                     }
                     break;
 
@@ -187,10 +187,10 @@ namespace Torritix.Genoa.Agent.Plugin.Analytics
                         this._alertsQueue.LoadDataAndDeleteFromDisk();
                         this._summariesQueue.LoadDataAndDeleteFromDisk();
                     }
-                    catch (Exception bf)
+                    catch (Exception exp)
                     {
-                        _log?.Error($"{methodName}: Failed load plugin cache on resume. Exception: " + bf.Message);
-                        _log?.Trace($"{methodName}: Stack Trace: " + bf.StackTrace);
+                        _log?.Error($"{methodName}: Failed load plugin cache on resume. Exception: " + exp.Message);
+                        _log?.Trace($"{methodName}: Stack Trace: " + exp.StackTrace);
                     }
                     break;
 
@@ -949,7 +949,7 @@ namespace Torritix.Genoa.Agent.Plugin.Analytics
             }
             // References are cleared so the serialized batch can be collected before the next
             // cycle.
-            agentDataPost.DataList.ForEach(agentdata1 => agentdata1.EventData = null);
+            agentDataPost.DataList.ForEach(agentData => agentData.EventData = null);
             agentDataPost.DataList.Clear();
             agentDataPost.DataList.TrimExcess();
             agentDataPost.DataList = null;
