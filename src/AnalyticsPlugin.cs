@@ -928,7 +928,7 @@ namespace Torritix.Genoa.Agent.Plugin.Analytics
         {
             AgentDataPost agentDataPost = new AgentDataPost(new List<IAgentData>()
             {
-                (IAgentData)new AgentData()
+                new AgentData()
                 {
                     DataType = AgentDataType.InternalJson,
                     EventData = JsonConvert.SerializeObject(aggregatedPayload.Payload),
