@@ -62,7 +62,7 @@ namespace Torritix.Genoa.Agent.Plugin.Analytics
         private readonly CancellationTokenSource _tokenSource;
         private readonly IRegistryWrapper registryHelperWrapper;
 
-        private const string RegPathDTPTrammission = @"SOFTWARE\TORRITIX\Torritix.DataVault.DataCollector.SubAgent\UploadConfiguration";
+        private const string RegPathDTPTransmission = @"SOFTWARE\TORRITIX\Torritix.DataVault.DataCollector.SubAgent\UploadConfiguration";
         private const string RegValueSendDailyData = "SendDailyData";
         private const string RegValueSendHighPriorityAlerts = "SendHighPriorityAlerts";
         /// <summary>
@@ -785,7 +785,7 @@ namespace Torritix.Genoa.Agent.Plugin.Analytics
                 // scan and SetupFileWatcher is picked up only by a later scan.
                 await ProcessMissedFilesAsync(cancellationToken);
                 SetupFileWatcher();
-                UpdateDTPTranmissionRegistry(_analyticsPolicy.DTPAstraTransmission);
+                UpdateDTPTransmissionRegistry(_analyticsPolicy.DTPAstraTransmission);
                 GenerateHeartbeat();
 
                 _analyticsDataUtility.UpdatePluginData(cache => cache.PolicyIteration = newPluginPolicy.PolicyIteration);
@@ -980,7 +980,7 @@ namespace Torritix.Genoa.Agent.Plugin.Analytics
         /// Passing 0 or a negative interval uses the full 24 hours. ClearHeartbeatTimer takes the
         /// same lock again, which works because Monitor locks are reentrant on one thread.
         /// </summary>
-        private void SetHeartbeatTimer(double _overrideSleepInterval = 0)
+        private void SetHeartbeatTimer(double overrideSleepInterval = 0)
         {
             const string methodName = nameof(SetHeartbeatTimer);
             lock (_heartbeatSync)
@@ -990,13 +990,13 @@ namespace Torritix.Genoa.Agent.Plugin.Analytics
                     _log?.Trace($"{methodName} Found existing timer clearing previous timer.");
                     ClearHeartbeatTimer();
                 }
-                _heartbeatTimer = new System.Timers.Timer(_overrideSleepInterval > 0 ? _overrideSleepInterval : _heartbeatSleepInterval);
+                _heartbeatTimer = new System.Timers.Timer(overrideSleepInterval > 0 ? overrideSleepInterval : _heartbeatSleepInterval);
                 _heartbeatTimer.Elapsed += HeartbeatTimerCallback;
                 // AutoReset keeps the timer firing every interval. Each callback then goes through
                 // the 24-hour check above.
                 _heartbeatTimer.AutoReset = true;
                 _heartbeatTimer.Enabled = true;
-                _log?.Info($"{methodName}" + $" Next heartbeat occurs at {DateTime.Now.AddMilliseconds(_overrideSleepInterval > 0 ? _overrideSleepInterval : _heartbeatSleepInterval)}");
+                _log?.Info($"{methodName}" + $" Next heartbeat occurs at {DateTime.Now.AddMilliseconds(overrideSleepInterval > 0 ? overrideSleepInterval : _heartbeatSleepInterval)}");
             }
         }
 
@@ -1062,22 +1062,22 @@ namespace Torritix.Genoa.Agent.Plugin.Analytics
         /// Writes the upload flags as 1 or 0 when the policy has a transmission section. Anything
         /// but true, including null, writes 0. Without the section, both values are deleted.
         /// </summary>
-        private void UpdateDTPTranmissionRegistry(DTPAstraTransmission dTPAstraTransmissionPolicy)
+        private void UpdateDTPTransmissionRegistry(DTPAstraTransmission dtpAstraTransmissionPolicy)
         {
             if (!this._analyticsPolicy.Enabled)
             {
                 return;
             }
-            if (dTPAstraTransmissionPolicy != null)
+            if (dtpAstraTransmissionPolicy != null)
             {
                 // Overwrite the existing value
-                this.registryHelperWrapper.SetRegKeyInt(RegPathDTPTrammission, RegValueSendDailyData, dTPAstraTransmissionPolicy.SendDailyData == true ? 1 : 0, _log);
-                this.registryHelperWrapper.SetRegKeyInt(RegPathDTPTrammission, RegValueSendHighPriorityAlerts, dTPAstraTransmissionPolicy.SendHighPriorityAlerts == true ? 1 : 0, _log);
+                this.registryHelperWrapper.SetRegKeyInt(RegPathDTPTransmission, RegValueSendDailyData, dtpAstraTransmissionPolicy.SendDailyData == true ? 1 : 0, _log);
+                this.registryHelperWrapper.SetRegKeyInt(RegPathDTPTransmission, RegValueSendHighPriorityAlerts, dtpAstraTransmissionPolicy.SendHighPriorityAlerts == true ? 1 : 0, _log);
             }
             else
             {
-                this.registryHelperWrapper.DeleteValue(RegPathDTPTrammission, RegValueSendDailyData, false);
-                this.registryHelperWrapper.DeleteValue(RegPathDTPTrammission, RegValueSendHighPriorityAlerts, false);
+                this.registryHelperWrapper.DeleteValue(RegPathDTPTransmission, RegValueSendDailyData, false);
+                this.registryHelperWrapper.DeleteValue(RegPathDTPTransmission, RegValueSendHighPriorityAlerts, false);
             }
         }
     }
